@@ -96,7 +96,7 @@ public class ShipLadderInteractionFix : BaseUnityPlugin
 
     internal static bool IsSecondExteriorLadderTrigger(object trigger)
     {
-        return IsShipLadderTrigger(trigger, out string path)
+        return IsShipLadderTrigger(trigger, out _)
             && ClassifyLadder(((Component)trigger).transform).StartsWith("SECOND_EXTERIOR_LADDER_CANDIDATE", StringComparison.Ordinal);
     }
 

@@ -41,7 +41,7 @@ public class InteractTrigger : NetworkBehaviour
 
     private bool LadderPositionObstructed(PlayerControllerB player)
     {
-        return Physics.Linecast(player.gameplayCamera.transform.position, ladderPlayerPositionNode.position, out RaycastHit hit, StartOfRound.Instance.collidersAndRoomMaskAndDefault, QueryTriggerInteraction.Ignore);
+        return Physics.Linecast(player.gameplayCamera.transform.position, ladderPlayerPositionNode.position, out _, StartOfRound.Instance.collidersAndRoomMaskAndDefault, QueryTriggerInteraction.Ignore);
     }
 }
 
