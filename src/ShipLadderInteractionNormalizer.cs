@@ -20,7 +20,7 @@ internal static class ShipLadderGateDiagnostics
     internal static bool IsTarget(object trigger)
     {
         Component component = trigger as Component;
-        if (component == null || !ShipLadderInteractionFix.IsShipLadderTrigger(trigger, out string path)) return false;
+        if (component == null || !ShipLadderInteractionFix.IsShipLadderTrigger(trigger, out _)) return false;
         string role = ShipLadderInteractionFix.ClassifyLadder(component.transform);
         return role.StartsWith("PRIMARY_EXTERIOR_LADDER_REFERENCE", StringComparison.Ordinal) || role.StartsWith("SECOND_EXTERIOR_LADDER_CANDIDATE", StringComparison.Ordinal);
     }
@@ -257,7 +257,7 @@ internal static class ShipLadderTriggerInteractPatch
     private static void Prefix(object __instance, object __0, out RoomFlagBypassState __state)
     {
         __state = null;
-        if (!ShipLadderInteractionFix.IsShipLadderTrigger(__instance, out string path)) return;
+        if (!ShipLadderInteractionFix.IsShipLadderTrigger(__instance, out _)) return;
 
         _lastFrame = Time.frameCount;
         _lastTriggerId = ShipLadderInteractionFix.GetInstanceId(__instance);
